@@ -166,11 +166,11 @@ namespace DocXConstructor
 
 										XElement cell = null;
 
-										var nextRow = tr.ElementsAfterSelf().FirstOrDefault();
+										var nextRow = tr.ElementsAfterSelf().ElementAtOrDefault(i - 1);
 
 										if (nextRow != null)
 										{
-											cell = nextRow.Elements(w + "tc").ElementAt(position - 1);
+											cell = nextRow.Elements(w + "tc").ElementAtOrDefault(position - 1);
 											if (cell != null && cell.Descendants(w + "t").Count() > 0)
 												cell = null;
 										}
@@ -178,7 +178,7 @@ namespace DocXConstructor
 										{
 											var newRow = new XElement(tbl.Elements(w + "tr").ElementAt(rowPosition - 1));
 											tbl.Elements(w + "tr").ElementAt(rowPosition - 2 + i).AddAfterSelf(newRow);
-											newRow.Elements(w + "sdt").Remove();
+											newRow.Elements(w + "sdt").ToList().ForEach(sdt => sdt.ReplaceWith(sdt.Element(w + "sdtContent").Elements()));
 											newRow.Descendants(w + "t").Remove();
 											cell = newRow.Elements(w + "tc").ElementAt(position - 1);
 										}
