@@ -61,8 +61,9 @@ namespace DocXConstructor.Tests
 			constructor.AddMacro("Missing", null);
 			string output = Path.GetTempFileName();
 			File.WriteAllText(output, "old");
-			var body = Fill(constructor, "<w:p><w:r><w:t>To: </w:t></w:r>" + Sdt("Customer", "<w:r><w:t>[Customer]</w:t></w:r>") + "</w:p>" + Sdt("Missing", P("[Missing]")), output);
-			Assert.Equal(new[] { "To: ACME", "МАКРОПЕРЕМЕННАЯ Missing НЕ ОЗНАЧЕНА" }, Paragraphs(body));
+			var body = Fill(constructor, "<w:p><w:r><w:t>To: </w:t></w:r>" + Sdt("Customer", "<w:r><w:t>[Customer]</w:t></w:r>") + "</w:p>" + Sdt("Missing", P("[Missing]"))
+				+ "<w:sdt><w:sdtContent>" + P("[Untitled]") + "</w:sdtContent></w:sdt><w:sdt><w:sdtPr><w:alias w:val=\"Customer\"/></w:sdtPr></w:sdt>", output);
+			Assert.Equal(new[] { "To: ACME", "МАКРОПЕРЕМЕННАЯ Missing НЕ ОЗНАЧЕНА", "МАКРОПЕРЕМЕННАЯ  НЕ ОЗНАЧЕНА" }, Paragraphs(body));
 			Assert.Empty(body.Descendants(w + "sdt"));
 		}
 
@@ -71,7 +72,7 @@ namespace DocXConstructor.Tests
 		{
 			var constructor = new DocXConstructor();
 			constructor.AddMacro("Sum", "250");
-			var body = Fill(constructor, Sdt("IF Sum > 100", P("Big")) + Sdt("ЕСЛИ Sum < 100", P("Small")) + P("End"));
+			var body = Fill(constructor, Sdt("IF Sum > 100", P("Big")) + Sdt("ЕСЛИ Sum < 100", P("Small")) + "<w:sdt><w:sdtPr><w:alias w:val=\"IF Sum > 100\"/></w:sdtPr></w:sdt>" + P("End"));
 			Assert.Equal(new[] { "Big", "End" }, Paragraphs(body));
 			Assert.Empty(body.Descendants(w + "sdt"));
 		}
@@ -90,10 +91,13 @@ namespace DocXConstructor.Tests
 			var constructor = new DocXConstructor();
 			constructor.AddMacro("No", "1\n2\n3");
 			constructor.AddMacro("Item", "Apple\nPear\nPlum\nFig");
+			constructor.AddMacro("Note", "x\ny");
 			var body = Fill(constructor, "<w:tbl><w:tr>" + Tc("No") + Tc("Item") + "</w:tr><w:tr>" + Sdt("No", Tc("[No]")) + Sdt("Item", Tc("[Item]"))
-				+ "</w:tr><w:tr><w:tc><w:p/></w:tc><w:tc><w:p/></w:tc></w:tr><w:tr><w:tc><w:tcPr><w:gridSpan w:val=\"2\"/></w:tcPr>" + P("Итого") + "</w:tc></w:tr></w:tbl>");
+				+ "</w:tr><w:tr><w:tc><w:p/></w:tc><w:tc><w:p/></w:tc></w:tr><w:tr><w:tc><w:tcPr><w:gridSpan w:val=\"2\"/></w:tcPr>" + P("Итого") + "</w:tc></w:tr></w:tbl>"
+				+ "<w:tbl><w:tr>" + Sdt("Note", "<w:tc><w:p/></w:tc>") + "<w:sdt><w:sdtPr><w:alias w:val=\"Empty\"/></w:sdtPr></w:sdt></w:tr></w:tbl>");
 			var rows = body.Element(w + "tbl").Elements(w + "tr").Select(tr => string.Join("|", tr.Elements(w + "tc").Select(Text)));
 			Assert.Equal(new[] { "No|Item", "1|Apple", "2|Pear", "3|Plum", "|Fig", "Итого" }, rows);
+			Assert.Equal(new[] { 1, 1 }, body.Elements(w + "tbl").Last().Elements(w + "tr").Select(tr => tr.Elements(w + "tc").Count()));
 		}
 
 		[Theory]
@@ -111,6 +115,7 @@ namespace DocXConstructor.Tests
 		[InlineData("IF Name < AB", false)]
 		[InlineData("IF Name CONTAINS cm", true)]
 		[InlineData("IF Name НЕ СОДЕРЖИТ cm", false)]
+		[InlineData("IF Name contains cm", true)]
 		[InlineData("IF Unknown = 250", false)]
 		[InlineData("Sum = 250", false)]
 		public void ComparesAsDatesNumbersOrText(string condition, bool expected)

@@ -26,7 +26,7 @@ namespace DocXConstructor
 			if (m.Success)
 			{
 				string leftOp = m.Groups[2].Value;
-				string op = m.Groups[3].Value;
+				string op = m.Groups[3].Value.ToUpperInvariant();
 				string rightOp = m.Groups[4].Value;
 
 				if (!string.IsNullOrWhiteSpace(leftOp) && !string.IsNullOrWhiteSpace(op) && macros.ContainsKey(leftOp))
@@ -122,13 +122,13 @@ namespace DocXConstructor
 				var contentControl = contentControls.FirstOrDefault();
 				while(contentControl != null)
 				{
-					var alias = contentControl.Descendants(w + "alias").FirstOrDefault().Attribute(w + "val").Value;
+					var alias = contentControl.Descendants(w + "alias").FirstOrDefault()?.Attribute(w + "val")?.Value ?? string.Empty;
 					if (alias.Contains("IF ") || alias.Contains("ЕСЛИ "))
 					{
 						if (IsConditionMet(alias))
 						{
 							var contentControlContent = contentControl.Element(w + "sdtContent");
-							contentControl.ReplaceWith(contentControlContent.Elements());
+							contentControl.ReplaceWith(contentControlContent?.Elements());
 						}
 						else
 						{
@@ -162,7 +162,9 @@ namespace DocXConstructor
 									for (int i = 1; i < tokens.Count(); i++)
 									{
 										XElement newContentControlContent = new XElement(contentControlContent);
-										newContentControlContent.Descendants(w + "t").FirstOrDefault().Value = tokens[i];
+										XElement newContentControlContentWithToken = newContentControlContent.Descendants(w + "t").FirstOrDefault();
+										if (newContentControlContentWithToken != null)
+											newContentControlContentWithToken.Value = tokens[i];
 
 										XElement cell = null;
 
@@ -178,7 +180,7 @@ namespace DocXConstructor
 										{
 											var newRow = new XElement(tbl.Elements(w + "tr").ElementAt(rowPosition - 1));
 											tbl.Elements(w + "tr").ElementAt(rowPosition - 2 + i).AddAfterSelf(newRow);
-											newRow.Elements(w + "sdt").ToList().ForEach(sdt => sdt.ReplaceWith(sdt.Element(w + "sdtContent").Elements()));
+											newRow.Elements(w + "sdt").ToList().ForEach(sdt => sdt.ReplaceWith(sdt.Element(w + "sdtContent")?.Elements()));
 											newRow.Descendants(w + "t").Remove();
 											cell = newRow.Elements(w + "tc").ElementAt(position - 1);
 										}
@@ -208,6 +210,8 @@ namespace DocXConstructor
 								contentControl.ReplaceWith(contentControlContent.Elements());
 							}
 						}
+						else
+							contentControl.Remove();
 					}
 
 					contentControl = null;
