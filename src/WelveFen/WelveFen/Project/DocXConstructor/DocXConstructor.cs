@@ -100,7 +100,7 @@ namespace DocXConstructor
 
 		public void AddMacro(string key, string value)
 		{
-			if (((key != null && value != null) && !macros.ContainsKey(key)))
+			if (key != null && value != null && !macros.ContainsKey(key))
 				macros.Add(key, value);
 		}
 
@@ -191,13 +191,11 @@ namespace DocXConstructor
 								{
 									foreach (var token in tokens)
 									{
-										var content = contentControlContent;
-
-										XElement contentParaph = content.Descendants(w + "t").FirstOrDefault();
+										XElement contentParaph = contentControlContent.Descendants(w + "t").FirstOrDefault();
 										if (contentParaph != null)
 											contentParaph.Value = token;
 
-										contentControl.AddBeforeSelf(content.Elements());
+										contentControl.AddBeforeSelf(contentControlContent.Elements());
 									}
 									contentControl.Remove();
 								}
@@ -214,7 +212,6 @@ namespace DocXConstructor
 							contentControl.Remove();
 					}
 
-					contentControl = null;
 					contentControl = contentControls.FirstOrDefault();
 				}
 				documentPart.SaveXDocument(xdoc);
