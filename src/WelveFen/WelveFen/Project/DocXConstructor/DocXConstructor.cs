@@ -191,9 +191,9 @@ namespace DocXConstructor
 								{
 									foreach (var token in tokens)
 									{
-										XElement contentParaph = contentControlContent.Descendants(w + "t").FirstOrDefault();
-										if (contentParaph != null)
-											contentParaph.Value = token;
+										XElement contentControlContentWithToken = contentControlContent.Descendants(w + "t").FirstOrDefault();
+										if (contentControlContentWithToken != null)
+											contentControlContentWithToken.Value = token;
 
 										contentControl.AddBeforeSelf(contentControlContent.Elements());
 									}
@@ -202,9 +202,9 @@ namespace DocXConstructor
 							}
 							else
 							{
-								XElement contentParaph = contentControlContent.Descendants(w + "t").FirstOrDefault();
-								if (contentParaph != null)
-									contentParaph.Value = result;
+								XElement contentControlContentWithToken = contentControlContent.Descendants(w + "t").FirstOrDefault();
+								if (contentControlContentWithToken != null)
+									contentControlContentWithToken.Value = result;
 								contentControl.ReplaceWith(contentControlContent.Elements());
 							}
 						}
